@@ -96,12 +96,12 @@ namespace SeaLauncher
         {
             try
             {
-                Stream fileOnServer = Client.OpenRead(getDownloadVersionFileName());
-                StreamReader reader = new StreamReader(fileOnServer);
-                string serverVersion = reader.ReadLine();
-
-                fileOnServer.Close();
-                fileOnServer.Dispose();
+                string serverVersion;
+                using (Stream fileOnServer = Client.OpenRead(getDownloadVersionFileName()))
+                using (StreamReader reader = new StreamReader(fileOnServer))
+                {
+                    serverVersion = reader.ReadLine();
+                }
 
                 if (isDifferentVersion(serverVersion))
                     return true;
@@ -194,6 +194,13 @@ namespace SeaLauncher
         {
             try
             {
+                //Se il download è fallito o è stato annullato non installo nulla e lancio seagest
+                if (e.Error != null || e.Cancelled)
+                {
+                    launchSEA();
+                    return;
+                }
+
                 string filename = getDownloadFileName();
 
                 //Estraggo il contenuto dell'archivio
