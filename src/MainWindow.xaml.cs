@@ -97,7 +97,7 @@ namespace SeaLauncher
             try
             {
                 string serverVersion;
-                using (Stream fileOnServer = Client.OpenRead(getDownloadVersionFileName()))
+                using (Stream fileOnServer = Client.OpenRead(getDownloadVersionUrl()))
                 using (StreamReader reader = new StreamReader(fileOnServer))
                 {
                     serverVersion = reader.ReadLine();
@@ -174,7 +174,7 @@ namespace SeaLauncher
                 return updateFileName;
         }
 
-        private string getDownloadVersionFileName()
+        private string getDownloadVersionUrl()
         {
             if (!exists_old_release)
                 return fullReleaseVersionUrl;
@@ -210,7 +210,7 @@ namespace SeaLauncher
                 }
 
                 //Download file di versione
-                Client.DownloadFile(getDownloadVersionFileName(), versionFileName);
+                Client.DownloadFile(getDownloadVersionUrl(), versionFileName);
 
                 //Lancio seagest alla fine dell'installazione degli aggiornamenti
                 launchSEA();
